@@ -12,7 +12,7 @@ var workflow = new ExecuteCancelWorkflow();
 workflow.JobStatusChanged += (sender, e) =>
 {
     Console.WriteLine("Job {0}: {1}", e.JobID, e.Status.StatusValue);
-    if (e.Status.StatusValue == ExecutionStatus.Completed)
+    if (e.Status.StatusValue != ExecutionStatus.Started)
     {
         completed.Set();
     }

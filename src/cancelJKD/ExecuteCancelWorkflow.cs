@@ -98,6 +98,7 @@ namespace Zensaro.WorkflowFramework
                     else
                     {
                         ProcessParameterRecords();
+                        m_completionStatus = ExecutionStatus.Completed;
                     }
                 }
                 else
@@ -113,7 +114,7 @@ namespace Zensaro.WorkflowFramework
                 LogMessage(e.Message);
             }
 
-            m_jobStatus.StatusValue = ExecutionStatus.Completed;
+            m_jobStatus.StatusValue = m_completionStatus;
             CancelJobEventArgs args = new CancelJobEventArgs
                          {
                              AppID = m_job.AppID,

@@ -42,7 +42,7 @@ public class ExecuteCancelWorkflowTests : IDisposable
         workflow.JobStatusChanged += (sender, e) =>
         {
             m_statuses.Add(e.Status.StatusValue);
-            if (e.Status.StatusValue == ExecutionStatus.Completed)
+            if (e.Status.StatusValue != ExecutionStatus.Started)
             {
                 completed.Set();
             }
@@ -81,6 +81,7 @@ public class ExecuteCancelWorkflowTests : IDisposable
                   PathOf("gone.dat"), PathOf("out/gone.dat"), "Abort",
                   PathOf("keep.dat"), PathOf("out/keep.dat"), "Continue"));
 
+        Assert.Equal(new[] { ExecutionStatus.Started, ExecutionStatus.Failed }, m_statuses);
         Assert.Equal("raw", File.ReadAllText(PathOf("raw.dat")));
         Assert.False(File.Exists(PathOf("out/raw.dat")));
         Assert.True(File.Exists(PathOf("keep.dat")));
@@ -88,7 +89,7 @@ public class ExecuteCancelWorkflowTests : IDisposable
     }
 
     [Fact]
-    public void ErrorPathsAreLoggedAndEndCompleted()
+    public void ErrorPathsAreLoggedAndEndFailed()
     {
         Run(PathOf("nothere.job"));
         Assert.Contains(string.Format(ExecuteCancelWorkflowResource.LoseScriptSource, PathOf("nothere.job")), m_log.ToString());
@@ -100,6 +101,7 @@ public class ExecuteCancelWorkflowTests : IDisposable
 
         Run(Order());
         Assert.Contains("no parameters", m_log.ToString());
+        Assert.Equal(new[] { ExecutionStatus.Started, ExecutionStatus.Failed, ExecutionStatus.Started, ExecutionStatus.Failed, ExecutionStatus.Started, ExecutionStatus.Failed }, m_statuses);
     }
 
     [Fact]
