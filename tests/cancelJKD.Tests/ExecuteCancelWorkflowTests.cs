@@ -37,18 +37,18 @@ public class ExecuteCancelWorkflowTests : IDisposable
     private ExecuteCancelWorkflow Run(string jobParams)
     {
         DIContainer.Register(IxmelorResource.TextLoggerKey, new TextLogger(m_log));
-        var completed = new ManualResetEventSlim();
+        var finished = new ManualResetEventSlim();
         var workflow = new ExecuteCancelWorkflow();
         workflow.JobStatusChanged += (sender, e) =>
         {
             m_statuses.Add(e.Status.StatusValue);
             if (e.Status.StatusValue != ExecutionStatus.Started)
             {
-                completed.Set();
+                finished.Set();
             }
         };
         workflow.ExecuteJob(new Job { ID = 7, JobParams = jobParams });
-        Assert.True(completed.Wait(10000));
+        Assert.True(finished.Wait(10000));
         return workflow;
     }
 
